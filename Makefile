@@ -28,7 +28,7 @@ bin/UpdaterTests.dll: tests/*.cs $(PROGRAM)
 	$(MCS) -target:library -out:$@ -pkg:nunit $(FORMS) -r:$(PROGRAM) tests/*.cs
 
 test: all
-	LD_PRELOAD=$(CURDIR)/bin/libptyserial.so xvfb-run -a nunit-console -noshadow -nologo bin/UpdaterTests.dll
+	LD_PRELOAD=$(CURDIR)/bin/libptyserial.so timeout 900 xvfb-run -a nunit-console -noshadow -nologo bin/UpdaterTests.dll
 
 run: all
 	LD_PRELOAD=$(CURDIR)/bin/libptyserial.so mono $(PROGRAM)
