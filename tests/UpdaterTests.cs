@@ -213,6 +213,7 @@ namespace MelmeVo.Tests
 		{
 			using (StandIn device = new StandIn("0x1234", 2, "TESTDEV", "1.05"))
 			{
+				// A new window, so that its load finds the stand-in's port.
 				form.Close();
 				form = new MainForm();
 				form.Show();
@@ -335,7 +336,8 @@ namespace MelmeVo.Tests
 				List<string> expected = new List<string>();
 				foreach (byte[] packet in Firmware)
 					expected.Add(BitConverter.ToString(packet));
-				CollectionAssert.AreEqual(expected, device.Received(before, expected.Count + 1));
+				CollectionAssert.AreEqual(expected, device.Received(before, expected.Count));
+				Assert.AreEqual(before + expected.Count, device.Count);
 
 				device.Signal("STOP");
 				Assert.IsFalse(Update(out progress));
