@@ -106,15 +106,21 @@ namespace MelmeVo.Tests
 			return Control<Label>(label).Text;
 		}
 
-		/// <summary>Waits for the form's timer to list the device's port, chooses it and connects.</summary>
-		void Connect(StandIn device)
+		/// <summary>Handles the window's events until done says so or the seconds run out.</summary>
+		static void PumpUntil(Func<bool> done, int seconds)
 		{
-			ComboBox ports = Control<ComboBox>("tcbPorts");
-			for (int wait = 0; !ports.Items.Contains(device.Port) && wait < 300; wait++)
+			for (int wait = 0; !done() && wait < seconds * 100; wait++)
 			{
 				Application.DoEvents();
 				Thread.Sleep(10);
 			}
+		}
+
+		/// <summary>Waits for the form's timer to list the device's port, chooses it and connects.</summary>
+		void Connect(StandIn device)
+		{
+			ComboBox ports = Control<ComboBox>("tcbPorts");
+			PumpUntil(() => ports.Items.Contains(device.Port), 3);
 			CollectionAssert.Contains(ports.Items, device.Port);
 			ports.SelectedItem = device.Port;
 			Click("BtnConnectClick");
@@ -197,11 +203,7 @@ namespace MelmeVo.Tests
 			worker.ProgressChanged += delegate(object sender, ProgressChangedEventArgs e) { progress = e.ProgressPercentage; };
 			worker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e) { done = e; };
 			worker.RunWorkerAsync();
-			for (int wait = 0; done == null && wait < 3000; wait++)
-			{
-				Application.DoEvents();
-				Thread.Sleep(10);
-			}
+			PumpUntil(() => done != null, 30);
 			Assert.IsNotNull(done, "the update did not end");
 			Assert.IsNull(done.Error);
 			lastProgress = progress;
