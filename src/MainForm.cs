@@ -434,6 +434,7 @@ namespace MelmeVo
 				lblStep1Res.ForeColor = Color.Red;
 				lblDev.Text = "";
 				isFile = false;
+				CheckReady();
 			}				
 		}
 		
@@ -449,6 +450,9 @@ namespace MelmeVo
 		
 		void BtnUpdateClick(object sender, EventArgs e)
 		{
+			if (bwUpdatePic.IsBusy)
+				{ return; }
+
 			progressBar2.Maximum = 100;
 			progressBar2.Minimum = 0;
 			progressBar2.Value = 0;
@@ -632,12 +636,14 @@ namespace MelmeVo
 					lblError.Text = MSG_BOOTLOADING_END;
 					lblError.ForeColor = Color.LimeGreen;
 					// Reads type and version again so the label shows the firmware now on the
-					// device, then the port is closed.
+					// device, then the port is closed and the update waits for a new connection.
 					header_device.device_type = p.ReadDeviceType();
 					header_device.version_str = p.ReadDeviceVer();							
 					lblStep2Res.Text = "Устройство: " + header_device.device_type + " v" + header_device.version_str;
 					lblStep2Res.ForeColor = Color.LimeGreen;
 					p.Close();
+					isDevice = false;
+					CheckReady();
 				}
 				else
 				{

@@ -347,7 +347,7 @@ namespace MelmeVo
             string ret = "";
             int TermPos = 0; 
             int DevCode;
-            PacketData = new byte[20];
+            PacketData = new byte[21];
 
             PacketData[0] = 23;  // 0x17
             PacketData[1] = 1;
@@ -458,6 +458,7 @@ namespace MelmeVo
                         }
                     }
                     NumBytesRec = 0;
+                    chksum = 0;
                     // From here a single further STX (not escaped by DLE) counts as a restart of
                     // the frame.
                     EtxCnt = 1;
@@ -542,7 +543,8 @@ namespace MelmeVo
         /// <summary>
         /// PacketData is both the request and the reply buffer, so the request bytes are
         /// overwritten by the response. Only timeouts and bad checksums are retried; other errors
-        /// end the loop at once. Returns the number of bytes sent, not received, on success.
+        /// end the loop at once and are returned. Returns the number of bytes sent, not received,
+        /// on success.
         /// </summary>
         public int SendGetPacket(byte[] PacketData, ushort SendNumOfBytes, ushort RecvByteLimit, ushort NumOfRetrys)
         {
@@ -569,8 +571,11 @@ namespace MelmeVo
                 RecPacketNumOfBytes = 1;
                 RecPacketNumOfBytes = GetPacket(ref PacketData, RecvByteLimit);
             } while ((RecPacketNumOfBytes == ERROR_READ_TIMEOUT) || (RecPacketNumOfBytes == ERROR_BAD_CHKSUM));
-            // A receive error other than a timeout or bad checksum still reaches this line, so
-            // callers see the send count and must not assume the reply arrived.
+            // A receive error other than a timeout or bad checksum ends the loop and is returned.
+            if (RecPacketNumOfBytes < 0)
+            {
+                return RecPacketNumOfBytes;
+            }
             return SendPacketNumOfBytes;
         }
 
@@ -694,6 +699,7 @@ namespace MelmeVo
             {
                 serialPort.Close(); 
             }
+            PicBootS.PortHandle = 0;
         }
 
     }

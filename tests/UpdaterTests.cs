@@ -126,12 +126,9 @@ namespace MelmeVo.Tests
 			Click("BtnConnectClick");
 		}
 
-		/// <summary>
-		/// BtnOpenClick with the file name given in its dialog, whose Open button is then pressed.
-		/// </summary>
-		void Choose(string file)
+		/// <summary>Presses the default button of each dialog opened over the window, until disposed.</summary>
+		IDisposable AnswerDialogs()
 		{
-			Control<OpenFileDialog>("openFileDialog1").FileName = file;
 			System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 50 };
 			closer.Tick += delegate
 			{
@@ -140,8 +137,17 @@ namespace MelmeVo.Tests
 					dialog.AcceptButton.PerformClick();
 			};
 			closer.Start();
-			Click("BtnOpenClick");
-			closer.Dispose();
+			return closer;
+		}
+
+		/// <summary>
+		/// BtnOpenClick with the file name given in its dialog, whose Open button is then pressed.
+		/// </summary>
+		void Choose(string file)
+		{
+			Control<OpenFileDialog>("openFileDialog1").FileName = file;
+			using (AnswerDialogs())
+				Click("BtnOpenClick");
 		}
 
 		/// <summary>
@@ -241,6 +247,11 @@ namespace MelmeVo.Tests
 					Assert.IsTrue(Control<Button>("btnDisconnect").Visible);
 					Assert.IsFalse(Control<Button>("btnConnect").Enabled);
 
+					// The bootloader opens its port again when it connects after closing it.
+					object bootloader = Get("p");
+					bootloader.GetType().GetMethod("Close").Invoke(bootloader, null);
+					Assert.AreEqual(14, bootloader.GetType().GetMethod("Connect").Invoke(bootloader, null));
+
 					Click("BtnDisconnectClick");
 					Assert.AreEqual("", Text("lblStep2Res"));
 					Assert.IsFalse(Control<Button>("btnOpen").Enabled);
@@ -288,6 +299,11 @@ namespace MelmeVo.Tests
 				Assert.AreEqual("Устройство: TESTDEV v1.06", Text("lblDev"));
 				Assert.IsTrue(Control<Button>("btnUpdate").Enabled);
 				Assert.AreEqual("", Text("lblError"));
+
+				// A damaged file chosen next takes the update back.
+				Choose(UpdateFile("TESTDEV", "1.06", 2, 0x1234, Packets(new byte[271])));
+				Assert.AreEqual("Файл поврежден.", Text("lblStep1Res"));
+				Assert.IsFalse(Control<Button>("btnUpdate").Enabled);
 			}
 		}
 
@@ -343,6 +359,15 @@ namespace MelmeVo.Tests
 
 				device.Signal("STOP");
 				Assert.IsFalse(Update(out progress));
+
+				// The update button pressed again while its update runs starts nothing more.
+				using (AnswerDialogs())
+				{
+					Click("BtnUpdateClick");
+					Click("BtnUpdateClick");
+					PumpUntil(() => Text("lblError") == "Ошибка при обновлении прошивки", 30);
+				}
+				Assert.AreEqual("Ошибка при обновлении прошивки", Text("lblError"));
 			}
 		}
 	}
