@@ -263,8 +263,9 @@ namespace MelmeVo
 			int total_current = 2;
 			int progress = 0; 
 			
-			// FileShare.None keeps the file from being changed by others while it is streamed.
-			FileStream fs = new FileStream(InFileName, FileMode.Open, FileAccess.Read, FileShare.None);
+			// FileShare.Read keeps the file from being changed by others while it is streamed, and
+			// lets the file check read it again while an update streams it.
+			FileStream fs = new FileStream(InFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
 			BinaryReader br = new BinaryReader(fs);
 			if(!ReadHeader(br))
 			{

@@ -360,11 +360,14 @@ namespace MelmeVo.Tests
 				device.Signal("STOP");
 				Assert.IsFalse(Update(out progress));
 
-				// The update button pressed again while its update runs starts nothing more.
+				// While its update runs, the update button pressed again starts nothing more and
+				// the same file chosen again is checked as before.
 				using (AnswerDialogs())
 				{
 					Click("BtnUpdateClick");
 					Click("BtnUpdateClick");
+					Click("BtnOpenClick");
+					Assert.AreEqual("Файл импортирован.", Text("lblStep1Res"));
 					PumpUntil(() => Text("lblError") == "Ошибка при обновлении прошивки", 30);
 				}
 				Assert.AreEqual("Ошибка при обновлении прошивки", Text("lblError"));
