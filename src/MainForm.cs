@@ -196,7 +196,6 @@ namespace MelmeVo
             buffer[3] = buf[93];
             COM_speed_b = BitConverter.ToInt32(buffer, 0);
 			
-			result = BitConverter.GetBytes(header_struct.COM_speed);
 			
 						
 			// ASCII decoding keeps any padding bytes, which is why callers Trim before comparing
@@ -441,8 +440,6 @@ namespace MelmeVo
 		
 		void MainFormLoad(object sender, EventArgs e)
 		{
-			
-			DateTime time = new DateTime(0);
 			UpdateCOMs();
 		}
 		

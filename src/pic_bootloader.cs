@@ -148,12 +148,9 @@ namespace MelmeVo
         /// </summary>
         public string GetSetting(string INISection, string INIKey)
         {
-            string GetSetting = "";
-            int ret;
             StringBuilder strRet = new StringBuilder(LOWER_BYTE_MASK);
-            ret = GetPrivateProfileString(INISection, INIKey, "", strRet, 20, iniFile);
-            GetSetting = strRet.ToString();
-            return GetSetting;
+            GetPrivateProfileString(INISection, INIKey, "", strRet, 20, iniFile);
+            return strRet.ToString();
         }
 
         /// <summary>
@@ -177,9 +174,8 @@ namespace MelmeVo
         /// </summary>
         private long CLngHex(string p)
         {
-            bool check;
             long ret = 0;
-            check = Int64.TryParse(p, System.Globalization.NumberStyles.AllowHexSpecifier, null, out ret);
+            Int64.TryParse(p, System.Globalization.NumberStyles.AllowHexSpecifier, null, out ret);
             return ret;
         }
 
@@ -188,9 +184,8 @@ namespace MelmeVo
         /// </summary>
         private Int64 Val(string p)
         {
-            bool check;
             long ret = 0;
-            check = Int64.TryParse(p, out ret);
+            Int64.TryParse(p, out ret);
             return ret;
         }
 
@@ -568,7 +563,6 @@ namespace MelmeVo
                     return RecPacketNumOfBytes;
                 }
                 SendPacketNumOfBytes = RecPacketNumOfBytes;
-                RecPacketNumOfBytes = 1;
                 RecPacketNumOfBytes = GetPacket(ref PacketData, RecvByteLimit);
             } while ((RecPacketNumOfBytes == ERROR_READ_TIMEOUT) || (RecPacketNumOfBytes == ERROR_BAD_CHKSUM));
             // A receive error other than a timeout or bad checksum ends the loop and is returned.
@@ -615,7 +609,6 @@ namespace MelmeVo
         public int Connect()
         {
             int ret;
-            byte[] RowData = new byte[257];
             string DevVersion = "";
             ret = 1;
             
