@@ -293,7 +293,7 @@ namespace MelmeVo
         {
             byte[] PacketData;
             string DeviceID = "";
-            int DevCode;
+            int result;
             PacketData = new byte[20];
 
             PacketData[0] = 18;  // 0x12
@@ -301,8 +301,8 @@ namespace MelmeVo
             PacketData[2] = 0;
             PacketData[3] = 0;
 
-            DevCode = SendGetPacket(PacketData, 2, 10, 1);
-            if (DevCode <= 0)
+            result = SendGetPacket(PacketData, 2, 10, 1);
+            if (result <= 0)
             {
                 DeviceID = "";
             }
@@ -321,11 +321,11 @@ namespace MelmeVo
 
             PacketData[0] = 20;  // 0x14
             PacketData[1] = 1;
-            int DevCode;
+            int result;
             byte HWver; 
 
-            DevCode = SendGetPacket(PacketData, 2, 10, 1);
-            if (DevCode <= 0)
+            result = SendGetPacket(PacketData, 2, 10, 1);
+            if (result <= 0)
             {
                 HWver = 0;
             }
@@ -341,14 +341,14 @@ namespace MelmeVo
             byte[] PacketData;
             string ret = "";
             int TermPos = 0; 
-            int DevCode;
+            int result;
             PacketData = new byte[21];
 
             PacketData[0] = 23;  // 0x17
             PacketData[1] = 1;
 
-            DevCode = SendGetPacket(PacketData, 2, 20, 2);
-            if (DevCode <= 0)
+            result = SendGetPacket(PacketData, 2, 20, 2);
+            if (result <= 0)
             {
                 ret = "";
             }
@@ -373,14 +373,14 @@ namespace MelmeVo
             byte[] PacketData;
             string ret = "";
             int TermPos = 0; 
-            int DevCode;
+            int result;
             PacketData = new byte[20];
                         
             PacketData[0] = 21;  // 0x15
             PacketData[1] = 1;
 
-            DevCode = SendGetPacket(PacketData, 2, 15, 2);
-            if (DevCode <= 0)
+            result = SendGetPacket(PacketData, 2, 15, 2);
+            if (result <= 0)
             {
                 ret = "";
             }
