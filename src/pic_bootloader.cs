@@ -222,7 +222,7 @@ namespace MelmeVo
             byte tempc;
             // 522 bytes is enough for every payload byte to be escaped at MAX_PACKET length, plus
             // the two STX bytes, checksum and ETX.
-            byte[] tdata = new byte[(522)];
+            byte[] tdata = new byte[522];
             int NumBytesSnd = 0;
 
             int i = 0;
@@ -587,7 +587,7 @@ namespace MelmeVo
             int result;
             PacketData = new byte[20];
 
-            PacketData[0] = 0;
+            PacketData[0] = COMMAND_READVER;
             PacketData[1] = 2;
             result = SendGetPacket(PacketData, 2, 10, 1);
             if (result <= 0)
@@ -622,14 +622,14 @@ namespace MelmeVo
 
             if (PicBootS.PortHandle <= 0)
             {
-                ret = 0 - 1;
+                ret = -1;
                 return ret;
             }
 
             PicBootS.DeviceCode = ReadDeviceID();
             if (PicBootS.DeviceCode == "")
             {
-                ret = 0 - 2;
+                ret = -2;
                 return ret;
             }
 
@@ -644,7 +644,7 @@ namespace MelmeVo
             DevVersion = ReadVersion(); 
             if (DevVersion == "")
             {
-                ret = 0 - 3;
+                ret = -3;
                 return ret; 
             }
 
